@@ -604,21 +604,21 @@ using System.Windows.Forms;
          {
             if (binBmp_tmp != null)
                binBmp_tmp.Dispose();
-            binBmp_tmp = SharedState.ImageProcessing.OpenImageFile(foldername + "\\" + fileName[j].ToString(), false);
+            binBmp_tmp = SharedState.ImageProcessing.OpenImageFile(foldername + "\\" + fileName[j].Name, false);
             arrinsparea = SharedState.ImageProcessing.Bmp24ToByteArray8(binBmp_tmp);
             MakeBoundaryData(ref fontbnd[j], new Rectangle(0, 0, binBmp_tmp.Width, binBmp_tmp.Height), new Size(binBmp_tmp.Width, binBmp_tmp.Height), true);
 
             //半角文字格納
-            if (fileName[j].ToString().Substring(0, 4) == "_ASC")
+            if (fileName[j].Name.Substring(0, 4) == "_ASC")
             {
                //"_ASC20.bmp"パターンの場合
-               int intString = System.Convert.ToInt32(fileName[j].ToString().Substring(4, 2), 16);
+               int intString = System.Convert.ToInt32(fileName[j].Name.Substring(4, 2), 16);
                fontbnd[j].name = System.Convert.ToChar(intString);
             }
             else
             {
                //上記以外
-               char tmp = fileName[j].ToString().ToCharArray()[0];
+               char tmp = fileName[j].Name.ToCharArray()[0];
                fontbnd[j].name = tmp;
             }
 
