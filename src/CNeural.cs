@@ -133,14 +133,18 @@ using System.Drawing;
                }
                eps[rep] = new PointF(rep + 1, (float)(err / Math.Max(numEntry, 1)));
 
-               if ((rep + 1) * 100 / numRepeat != percent)
+               if ((int)((rep + 1) * 100L / numRepeat) != percent)
                {
-                  percent = (rep + 1) * 100 / numRepeat;
+                  percent = (int)((rep + 1) * 100L / numRepeat);
                   worker.ReportProgress(percent);
                }
             }
          };
-         worker.ProgressChanged += (sender, e) => parent.BackPropProgressChanged(e.ProgressPercentage);
+         //--- 停止要求後の進捗は表示しない（LearningAbort の表示を残す）
+         worker.ProgressChanged += (sender, e) =>
+         {
+            if (!worker.CancellationPending) parent.BackPropProgressChanged(e.ProgressPercentage);
+         };
          worker.RunWorkerCompleted += (sender, e) =>
          {
             if (!e.Cancelled && e.Error == null) parent.BackPropCompleted(eps);
