@@ -133,9 +133,10 @@ using System.Drawing;
                }
                eps[rep] = new PointF(rep + 1, (float)(err / Math.Max(numEntry, 1)));
 
-               if ((int)((rep + 1) * 100L / numRepeat) != percent)
+               int now = (int)((rep + 1) * 100L / numRepeat);
+               if (now != percent)
                {
-                  percent = (int)((rep + 1) * 100L / numRepeat);
+                  percent = now;
                   worker.ReportProgress(percent);
                }
             }

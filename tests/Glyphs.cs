@@ -69,20 +69,25 @@ static class Glyphs
         return pp;
     }
 
+    /// <summary>Hands a grey area to the engine and preprocesses it; returns the result.</summary>
+    public static byte[] PreProcess(OcrEngine eng, byte[] arr, Size sz, PreProcessParam pp)
+    {
+        eng.SetInspAreaArr(arr, sz, Point.Empty);
+        eng.PreProcess(new Rectangle(Point.Empty, sz), pp, 0, 0);
+        return eng.GetArrInspeArea();
+    }
+
     /// <summary>Loads an image file into the engine and binarizes it with a fixed threshold.</summary>
     public static void Load(OcrEngine eng, string path)
     {
         Bitmap bmp = SharedState.ImageProcessing.OpenImageFile(path, true);
-        byte[] arr = SharedState.ImageProcessing.Bmp8ToByteArray8(bmp);
-        eng.SetInspAreaArr(arr, bmp.Size, Point.Empty);
-        eng.PreProcess(new Rectangle(Point.Empty, bmp.Size), Fixed(), 0, 0);
+        PreProcess(eng, SharedState.ImageProcessing.Bmp8ToByteArray8(bmp), bmp.Size, Fixed());
     }
 
     /// <summary>Hands a rendered 24bpp image to the engine and binarizes it with a fixed threshold.</summary>
     public static void Load(OcrEngine eng, Bitmap bmp24)
     {
-        eng.SetInspAreaArr(SharedState.ImageProcessing.Bmp24ToByteArray8(bmp24), bmp24.Size, Point.Empty);
-        eng.PreProcess(new Rectangle(Point.Empty, bmp24.Size), Fixed(), 0, 0);
+        PreProcess(eng, SharedState.ImageProcessing.Bmp24ToByteArray8(bmp24), bmp24.Size, Fixed());
     }
 
     public static string Read(OcrEngine eng, string text, string expected = "", int goukakuten = 0)

@@ -5,11 +5,7 @@ public class PreProcessTests
 {
     private static byte[] Run(byte[] arr, int w, PreProcessParam pp)
     {
-        OcrEngine eng = Glyphs.NewEngine();
-        Size sz = new Size(w, arr.Length / w);
-        eng.SetInspAreaArr(arr, sz, Point.Empty);
-        eng.PreProcess(new Rectangle(Point.Empty, sz), pp, 0, 0);
-        return eng.GetArrInspeArea();
+        return Glyphs.PreProcess(Glyphs.NewEngine(), arr, new Size(w, arr.Length / w), pp);
     }
 
     private static byte[] Fill(int w, int h, byte v)
