@@ -12,7 +12,7 @@ using System.Windows.Forms;
    {
       //--- OcrEngine の指示文字列
       private const string INISTR = "ise25seFesIeERsk+Dk";
-      private const int LEARN_REPEAT = 5000;
+      private const int LEARN_REPEAT = 10000;
       private const int GOUKAKUTEN = 50;
 
       public static int Main(string[] args)

@@ -437,8 +437,8 @@ using System.Windows.Forms;
       /// <summary>
       /// Finds searchstr in searchtgt from startidx, skipping blanks in the target. It returns the
       /// start index, and length holds the span including any skipped blanks. Example: target "AB
-      /// CD", search "BCD" gives start 1 and length 4. A mismatch resets the pattern but does not
-      /// rewind the target position.
+      /// CD", search "BCD" gives start 1 and length 4. A mismatch resets the pattern and goes on
+      /// from the character after the broken match's start.
       /// </summary>
       private int IndexOf_space(string searchtgt, string searchstr, ref int length, int startidx)
       {
@@ -454,7 +454,7 @@ using System.Windows.Forms;
          bool allmatch = false;
 
          length = 0;
-         do
+         while (tgtidx < searchtgt.Length)
          {
             if (searchtgt.Substring(tgtidx, 1) == " ")
             {
@@ -480,11 +480,12 @@ using System.Windows.Forms;
             }
             else
             {
+               if (firstmatch) tgtidx = beginidx;
                firstmatch = false;
                scridx = 0;
             }
             tgtidx++;
-         } while (tgtidx != searchtgt.Length);
+         }
 
          if (allmatch)
             return beginidx;
@@ -829,7 +830,7 @@ using System.Windows.Forms;
                               symy - SharedState.OcrSettings.linezone < charrect[minidx].Bottom &&
                               charrect[lp].X < charrect[minidx].X)
                         {
-                           if (charrect[lp].X != charrect[minidx].X)
+                           if (nearest_zongidx < 0 || charrect[lp].X < charrect[nearest_zongidx].X)
                            {
                               nearest_zongidx = lp;
                            }
@@ -865,7 +866,7 @@ using System.Windows.Forms;
             else
             {
                //--- 検査エリアの最上⋆探す
-               int toppest = charrect[0].Y;
+               int toppest = MAX_IMGSZ;
                for (lp = 0; lp < charrect.Length; lp++)
                {
                   if (dephasis[lp] == false &&

@@ -493,7 +493,7 @@ public class ImageProcessor
 
             // Rejects contours at or beyond Width-2/Height-2 as well. With width 100, x1 of 98
             // already fails.
-            if (x1 < W || x1 > sz.Width - W || y1 < W || y1 > sz.Height - W) //2はガードリンギングで要排除
+            if (x1 < W || x1 >= sz.Width - W || y1 < W || y1 >= sz.Height - W) //2はガードリンギングで要排除
                 return false;
 
             //領域外周上で見つかったなら、ラベル付けし矩形更新
@@ -883,10 +883,10 @@ public class ImageProcessor
 
     public Bitmap DrawRectangle(Bitmap tgtbmp, int left, int top, int width, int height, Color pencolor, int penwidth, int padding)
     {
+        Pen ps = new Pen(pencolor, penwidth);
         Graphics gps = Graphics.FromImage(tgtbmp);
-        // This overload always draws with Pens.Blue at width 1. pencolor and penwidth are not
-        // used. padding grows the box on every side.
-        gps.DrawRectangle(Pens.Blue, left - padding, top - padding, width + padding * 2, height + padding * 2);
+        // padding grows the box on every side.
+        gps.DrawRectangle(ps, left - padding, top - padding, width + padding * 2, height + padding * 2);
         gps.Dispose();
         return tgtbmp;
     }

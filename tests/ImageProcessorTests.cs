@@ -69,10 +69,11 @@ public class ImageProcessorTests
     [Fact]
     public void DrawRectangleOverloadsDrawTheBoxAndTheirLabels()
     {
-        // Padded box, always blue.
+        // Padded box in the colour and width asked for.
         Bitmap b1 = ip.DrawRectangle(White(), 40, 40, 20, 10, Color.Red, 3, 2);
-        Assert.Equal(Color.Blue.ToArgb(), b1.GetPixel(38, 45).ToArgb());
-        Assert.Equal(Color.Blue.ToArgb(), b1.GetPixel(62, 45).ToArgb());
+        Assert.Equal(Color.Red.ToArgb(), b1.GetPixel(37, 45).ToArgb());
+        Assert.Equal(Color.Red.ToArgb(), b1.GetPixel(39, 45).ToArgb());
+        Assert.Equal(Color.Red.ToArgb(), b1.GetPixel(62, 45).ToArgb());
 
         Rectangle r = new Rectangle(40, 40, 40, 30);
         Bitmap b2 = ip.DrawRectangle(White(), r, Color.Red, 1, 2);
@@ -87,6 +88,21 @@ public class ImageProcessorTests
         Bitmap b4 = ip.DrawRectangle(White(), r, Color.Green, 1, "A1", "B", 12);
         Assert.True(Inked(b4, new Rectangle(40, 10, 40, 29)) > 5);
         Assert.True(Inked(b4, new Rectangle(42, 42, 36, 26)) > 5);
+    }
+
+    [Theory]
+    [InlineData(6, 6, 1)]
+    [InlineData(2, 6, 0)]   // two white columns on the left
+    [InlineData(6, 2, 0)]   // two white rows above
+    [InlineData(11, 6, 0)]  // two white columns on the right
+    [InlineData(6, 11, 0)]  // two white rows below
+    public void DetectInspAreaRejectsBoxesWithinTwoPixelsOfAnyEdge(int left, int top, int boxes)
+    {
+        byte[] arr = new byte[16 * 16];
+        for (int i = 0; i < arr.Length; i++)
+            arr[i] = (byte)(i % 16 >= left && i % 16 < left + 3 && i / 16 >= top && i / 16 < top + 3 ? 0 : 255);
+        int[] boundlen = null;
+        Assert.Equal(boxes, ip.DetectInspArea(new Size(16, 16), arr, ref boundlen).Length);
     }
 
     [Fact]

@@ -7,9 +7,16 @@ public class ReadingTests
     private static Bitmap WithMarks(string text, int w, int h)
     {
         Bitmap bmp = Glyphs.Render(text);
+        for (int i = text.IndexOf(' '); i >= 0; i = text.IndexOf(' ', i + 1))
+            Mark(bmp, i, 40, w, h);
+        return bmp;
+    }
+
+    /// <summary>A filled box w x h in character position i, centred on y.</summary>
+    private static Bitmap Mark(Bitmap bmp, int i, int y, int w, int h)
+    {
         using (Graphics g = Graphics.FromImage(bmp))
-            for (int i = text.IndexOf(' '); i >= 0; i = text.IndexOf(' ', i + 1))
-                g.FillRectangle(Brushes.Black, 20 + i * Glyphs.SIZE + (Glyphs.SIZE - w) / 2, 40 - h / 2, w, h);
+            g.FillRectangle(Brushes.Black, 20 + i * Glyphs.SIZE + (Glyphs.SIZE - w) / 2, y - h / 2, w, h);
         return bmp;
     }
 
@@ -37,6 +44,9 @@ public class ReadingTests
         fsp.search_periodhyphen = true;
         Assert.Equal("1.2", Read(periods, fsp));
         Assert.Equal("3-4", Read(hyphens, fsp));
+        // A hyphen and a lower period left of a line's first character come left to right.
+        Bitmap both = Mark(Mark(Glyphs.Render("  5"), 0, 40, 16, 4), 1, 47, 8, 8);
+        Assert.Equal("-.5", Read(both, fsp));
         fsp.search_periodhyphen = false;
         Assert.Equal("12", Read(periods, fsp));
     }
@@ -50,6 +60,10 @@ public class ReadingTests
         Assert.Equal("5*6", Read(WithMarks("5 6", 24, 70), fsp));
         fsp.shuui_max = 100;
         Assert.Equal("56", Read(WithMarks("5 6", 24, 70), fsp));
+
+        // A short mark that starts a line takes the band of that line, not of the line above.
+        fsp.an_min_height = 8; fsp.an_max_height = 16; fsp.shuui_max = 1000;
+        Assert.Equal("12\r\n*34", Read(Mark(Glyphs.Render("12\n 34"), 0, 100, 24, 12), fsp));
     }
 
     [Fact]
@@ -68,5 +82,10 @@ public class ReadingTests
         Assert.True(eng.ng_matchpts);
         Glyphs.Read(eng, "0123", "56", 101);
         Assert.False(eng.ng_matchpts);
+        // An expected line after the last box is just not found.
+        Assert.Equal("0123", Glyphs.Read(eng, "0123", "0123\n4567"));
+        // A broken partial match ("1" then "1") does not hide the match that follows.
+        Glyphs.Read(eng, "1123", "123", 101);
+        Assert.True(eng.ng_matchpts);
     }
 }
