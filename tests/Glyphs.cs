@@ -176,7 +176,7 @@ static class Taught
         eng.OpenFonts(FontDir);
         eng.MakeDescriptor();
         eng.SetLearningCompletedCallbackDelegate(w => { });
-        Glyphs.Learn(eng, 2000);
+        Glyphs.Learn(eng, 4000);
         eng.SaveWeightData(WeightFile);
         return eng;
     }

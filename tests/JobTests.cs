@@ -133,7 +133,7 @@ public class JobTests
         OcrEngine eng = Glyphs.NewEngine();
         Assert.False(eng.OpenWeightData(Taught.WeightFile));
         Assert.Equal(taught.current_eps, eng.current_eps);
-        Assert.Equal(2000, eng.total_iteration);
+        Assert.Equal(4000, eng.total_iteration);
         Assert.Equal("9876543210", Glyphs.Read(eng, "9876543210"));
         Assert.True(eng.OpenWeightData(Path.Combine(Taught.FontDir, "missing.dat")));
     }
