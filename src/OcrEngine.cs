@@ -198,7 +198,7 @@ using System.Windows.Forms;
       public void Fuschk()
       {
          int[] arr = new int[1];
-         arr[1] = 0;
+         arr[0] = 0;
       }
 
       /// <summary>
@@ -427,18 +427,19 @@ using System.Windows.Forms;
 
          searchedstr = searchedstr.Replace("\n", "\r\n");
 
-         // Drops the last two characters, meant to be the CR LF added after the final line.
-         if (searchedstr.Length > 1)
+         // Drops the CR LF added after the final line.
+         if (searchedstr.EndsWith("\r\n"))
             searchedstr = searchedstr.Substring(0, searchedstr.Length - 2);
 
          return searchedstr;
       }
 
       /// <summary>
-      /// Finds searchstr in searchtgt from startidx, skipping blanks in the target. It returns the
-      /// start index, and length holds the span including any skipped blanks. Example: target "AB
-      /// CD", search "BCD" gives start 1 and length 4. A mismatch resets the pattern and goes on
-      /// from the character after the broken match's start.
+      /// Finds searchstr in searchtgt from startidx, skipping blanks and ARNASH stars in the target,
+      /// as searchstr comes without its wildcards. It returns the start index, and length holds the
+      /// span including any skipped blanks. Example: target "AB CD", search "BCD" gives start 1
+      /// and length 4. A mismatch resets the pattern and goes on from the character after the
+      /// broken match's start.
       /// </summary>
       private int IndexOf_space(string searchtgt, string searchstr, ref int length, int startidx)
       {
@@ -456,7 +457,7 @@ using System.Windows.Forms;
          length = 0;
          while (tgtidx < searchtgt.Length)
          {
-            if (searchtgt.Substring(tgtidx, 1) == " ")
+            if (searchtgt.Substring(tgtidx, 1) == " " || searchtgt.Substring(tgtidx, 1) == "*")
             {
                if (firstmatch) length++;
             }
@@ -1261,13 +1262,15 @@ using System.Windows.Forms;
                         desc_tmp.coReal2[j] * dx + desc_tmp.coImag2[j] * dy;
             }
          }
+         Pen restorePen = new Pen(Color.Black);
          for (int i = 1; i < numpts; i++)
          {
             x[i] = x[i - 1] + dfx[i - 1];
             y[i] = y[i - 1] + dfy[i - 1];
-            restoreBmpGrp.DrawLine(new Pen(Color.Black), (float)x[i - 1], (float)y[i - 1],
+            restoreBmpGrp.DrawLine(restorePen, (float)x[i - 1], (float)y[i - 1],
                                     (float)x[i], (float)y[i]);
          }
+         restorePen.Dispose();
          restoreBmpGrp.Dispose();
          return restoreBmp;
       }

@@ -529,9 +529,8 @@ public class ImageProcessor
 	}
 
     /// <summary>
-    /// Copies Scan0 as one contiguous block of Width*Height bytes, so it assumes there is no row
-    /// padding. That holds only when the width is a multiple of 4, the same width the rectangle
-    /// padding produces.
+    /// Copies Scan0 row by row into Width*Height bytes, leaving out the padding at the end of
+    /// each row.
     /// </summary>
     public byte[] Bmp8ToByteArray8(Bitmap bmp8)
     {
@@ -541,7 +540,8 @@ public class ImageProcessor
         hbmpdat = bmp8.LockBits(new Rectangle(0, 0, bmp8.Width, bmp8.Height), ImageLockMode.ReadOnly, bmp8.PixelFormat);
 
         byte[] bytearr8 = new byte[bmp8.Width * bmp8.Height];
-        Marshal.Copy(hbmpdat.Scan0, bytearr8, 0, bytearr8.Length);
+        for (int y = 0; y < bmp8.Height; y++)
+            Marshal.Copy(hbmpdat.Scan0 + y * hbmpdat.Stride, bytearr8, y * bmp8.Width, bmp8.Width);
         bmp8.UnlockBits(hbmpdat);
 
         return bytearr8;
@@ -554,7 +554,7 @@ public class ImageProcessor
         BitmapData hbmpdat = null;
         hbmpdat = bmp24.LockBits(new Rectangle(0, 0, bmp24.Width, bmp24.Height), ImageLockMode.ReadOnly, bmp24.PixelFormat);
 
-        byte[] bytearr24 = new byte[bmp24.Width * bmp24.Height * 3];
+        byte[] bytearr24 = new byte[hbmpdat.Stride * bmp24.Height];
         Marshal.Copy(hbmpdat.Scan0, bytearr24, 0, bytearr24.Length);
         bmp24.UnlockBits(hbmpdat);
 
@@ -563,8 +563,8 @@ public class ImageProcessor
         for (int i = 0; i < bytearr8.Length; i++)
         {
             // Keeps only byte 1 of each pixel, which is the green channel in GDI+ BGR order, as
-            // the grey value. Like the 8-bit copy, it assumes stride equals Width*3.
-            bytearr8[i] = bytearr24[i * 3 + 1];
+            // the grey value. Each row starts at a multiple of the stride, past its padding.
+            bytearr8[i] = bytearr24[i / bmp24.Width * hbmpdat.Stride + i % bmp24.Width * 3 + 1];
         }
 
         return bytearr8;
@@ -610,7 +610,7 @@ public class ImageProcessor
     {
         if (liclevel != LL_FORMAL) return null;
 
-        // Repeats the grey value into B, G and R. The copy to Scan0 assumes stride equals w*3.
+        // Repeats the grey value into B, G and R. Each row is copied to the start of its stride.
         byte[] bits = new byte[bytearr8.Length * 3];
         for (int i = 0; i < bytearr8.Length; i++)
         {
@@ -624,7 +624,8 @@ public class ImageProcessor
         BitmapData bmpd = null;
         bmpd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, bmp.PixelFormat);
         IntPtr intptrd = bmpd.Scan0;
-        Marshal.Copy(bits, 0, intptrd, bits.Length);
+        for (int y = 0; y < h; y++)
+            Marshal.Copy(bits, y * w * 3, intptrd + y * bmpd.Stride, w * 3);
         bmp.UnlockBits(bmpd);
 
         return bmp;
@@ -662,7 +663,8 @@ public class ImageProcessor
         BitmapData bmpd = null;
         bmpd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, bmp.PixelFormat);
         IntPtr intptrd = bmpd.Scan0;
-        Marshal.Copy(bytearr8, 0, intptrd, bytearr8.Length);
+        for (int y = 0; y < h; y++)
+            Marshal.Copy(bytearr8, y * w, intptrd + y * bmpd.Stride, w);
         bmp.UnlockBits(bmpd);
 
         return bmp;
@@ -678,6 +680,7 @@ public class ImageProcessor
         byte[] temparr8 = Bmp8ToByteArray8(bitmap8);
         Bitmap tempbmp8 = ByteArray8ToBmp8(temparr8, bitmap8.Width, bitmap8.Height);
         tempbmp8.Save(fname);
+        tempbmp8.Dispose();
     }
 
     public void SaveBmp24_WO_GDIGenErr(string fname, Bitmap bitmap24)
@@ -691,6 +694,7 @@ public class ImageProcessor
 
         Graphics g = Graphics.FromImage(basebmp);
         g.DrawImage(overlaybmp, p);
+        g.Dispose();
         return basebmp;
     }
 
@@ -888,6 +892,7 @@ public class ImageProcessor
         // padding grows the box on every side.
         gps.DrawRectangle(ps, left - padding, top - padding, width + padding * 2, height + padding * 2);
         gps.Dispose();
+        ps.Dispose();
         return tgtbmp;
     }
 
@@ -897,6 +902,7 @@ public class ImageProcessor
         Graphics gps = Graphics.FromImage(tgtbmp);
         gps.DrawRectangle(ps, rect.Left - padding, rect.Top - padding, rect.Width + padding * 2, rect.Height + padding * 2);
         gps.Dispose();
+        ps.Dispose();
         return tgtbmp;
     }
 
@@ -910,7 +916,7 @@ public class ImageProcessor
         // The label sits directly above the rectangle, at one font height over its top edge. It
         // can fall outside the image when rect.Y is small.
         gps.DrawString(dispstr, fnt, br, rect.X, rect.Y - fnt.Height);
-        br.Dispose(); fnt.Dispose();
+        br.Dispose(); fnt.Dispose(); pn.Dispose();
         gps.Dispose();
         return bmp;
     }
@@ -926,21 +932,24 @@ public class ImageProcessor
         // The centre label starts 5 pixels left of the horizontal midpoint and is vertically
         // centred by font height. Integer division truncates before Convert.
         gps.DrawString(dispstr_center, fnt, br, (rect.X) + Convert.ToInt32(rect.Width / 2 - 5), (rect.Y) + Convert.ToInt32((rect.Height - fnt.Height) / 2));
-        br.Dispose(); fnt.Dispose();
+        br.Dispose(); fnt.Dispose(); pn.Dispose();
         gps.Dispose();
         return bmp;
     }
 
     /// <summary>
-    /// The file is read fully into a Bitmap before the stream is closed. An unsupported pixel
-    /// format shows a message and returns the bitmap unconverted. 24bpp and 32bpp ARGB images are
-    /// reduced to their green channel as 8bpp grey.
+    /// The file is copied into a memory stream and closed before the image is decoded; the memory
+    /// stream stays with the Bitmap, as GDI+ needs its source for the image's lifetime. An
+    /// unsupported pixel format shows a message and returns the bitmap unconverted. 24bpp and
+    /// 32bpp ARGB images are reduced to their green channel as 8bpp grey.
     /// </summary>
     public Bitmap OpenImageFile(string fname, bool ConvTo8bpp)
     {
         FileStream fs = new FileStream(fname, FileMode.Open, FileAccess.Read);
-        Bitmap bitmap = (Bitmap)Image.FromStream(fs);
+        MemoryStream ms = new MemoryStream();
+        fs.CopyTo(ms);
         fs.Close();
+        Bitmap bitmap = (Bitmap)Image.FromStream(ms);
 
         if (ConvTo8bpp == false) return bitmap; //readsettinginit.ini指定による変換不要の場合はそのままbitmap
 

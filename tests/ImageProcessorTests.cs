@@ -17,24 +17,26 @@ public class ImageProcessorTests
     [Fact]
     public void OpenImageFileTurns24bppIntoGreyFromGreen()
     {
-        Bitmap bmp = new Bitmap(8, 4, PixelFormat.Format24bppRgb);
+        // A width of 6 leaves padding at the end of each row.
+        Bitmap bmp = new Bitmap(6, 4, PixelFormat.Format24bppRgb);
         bmp.SetPixel(1, 2, Color.FromArgb(10, 200, 30));
         string path = Path.Combine(Glyphs.NewDir(), "c.png");
         bmp.Save(path);
 
         Bitmap grey = ip.OpenImageFile(path, true);
         Assert.Equal(PixelFormat.Format8bppIndexed, grey.PixelFormat);
-        Assert.Equal(200, ip.Bmp8ToByteArray8(grey)[2 * 8 + 1]);
+        Assert.Equal(200, grey.GetPixel(1, 2).G);
+        Assert.Equal(200, ip.Bmp8ToByteArray8(grey)[2 * 6 + 1]);
         Assert.Equal(PixelFormat.Format24bppRgb, ip.OpenImageFile(path, false).PixelFormat);
     }
 
     [Fact]
     public void ByteArraysRoundTripThroughTheirBitmaps()
     {
-        byte[] a8 = Bytes(8 * 3), a24 = Bytes(8 * 3 * 3);
-        Assert.Equal(a8, ip.Bmp8ToByteArray8(ip.ByteArray8ToBmp8(a8, 8, 3)));
+        byte[] a8 = Bytes(6 * 3), a24 = Bytes(8 * 3 * 3);
+        Assert.Equal(a8, ip.Bmp8ToByteArray8(ip.ByteArray8ToBmp8(a8, 6, 3)));
         Assert.Equal(a24, ip.Bmp24ToByteArray24(ip.ByteArray24ToBmp24(a24, 8, 3)));
-        Assert.Equal(a8, ip.Bmp24ToByteArray8(ip.ByteArray8ToBmp24(a8, 8, 3)));
+        Assert.Equal(a8, ip.Bmp24ToByteArray8(ip.ByteArray8ToBmp24(a8, 6, 3)));
 
         Bitmap b32 = new Bitmap(4, 1, PixelFormat.Format32bppArgb);
         b32.SetPixel(3, 0, Color.FromArgb(255, 1, 99, 3));

@@ -24,6 +24,7 @@ public class JobTests
         Assert.Equal("", eng.GetOCRString(Glyphs.Fsp(), "", 0));
         eng.Init(Glyphs.INISTR, 0);
         Assert.True(eng.initok);
+        eng.Fuschk();
     }
 
     [Fact]

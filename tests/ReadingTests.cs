@@ -58,6 +58,9 @@ public class ReadingTests
         fsp.an_min_width = 20; fsp.an_min_height = 61; fsp.an_max_width = 40; fsp.an_max_height = 80;
         fsp.shuui_min = 0; fsp.shuui_max = 1000;
         Assert.Equal("5*6", Read(WithMarks("5 6", 24, 70), fsp));
+        // The expected line's wildcard stands on the star, so the line is found and scored.
+        Taught.Engine.GetOCRString(fsp, "5*6", 101);
+        Assert.True(Taught.Engine.ng_matchpts);
         fsp.shuui_max = 100;
         Assert.Equal("56", Read(WithMarks("5 6", 24, 70), fsp));
 
