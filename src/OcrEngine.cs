@@ -428,7 +428,7 @@ using System.Windows.Forms;
          searchedstr = searchedstr.Replace("\n", "\r\n");
 
          // Drops the CR LF added after the final line.
-         if (searchedstr.EndsWith("\r\n"))
+         if (searchedstr.EndsWith("\r\n", StringComparison.Ordinal))
             searchedstr = searchedstr.Substring(0, searchedstr.Length - 2);
 
          return searchedstr;
