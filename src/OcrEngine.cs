@@ -787,8 +787,8 @@ using System.Windows.Forms;
 
          if (charrect.Length == 0) return SortedCharRectIndex;
 
-         bool[] dephasis;
-         dephasis = new bool[charrect.Length];
+         bool[] placed;
+         placed = new bool[charrect.Length];
          int lp;
          for (lp = 0; lp < charrect.Length; lp++)
             SortedCharRectIndex[lp] = -1;
@@ -808,7 +808,7 @@ using System.Windows.Forms;
             int minidx = -1;
             for (lp = 0; lp < charrect.Length; lp++)
             {
-               if (dephasis[lp] == false)
+               if (placed[lp] == false)
                   if (charrect_excl[lp] == CREXCL_RECOGN || charrect_excl[lp] == CREXCL_ARNASH)
                      if (mindist > BorderDist[lp])
                      {
@@ -820,10 +820,10 @@ using System.Windows.Forms;
 
             while (true)
             {
-               int nearest_zongidx = -1;
+               int nearestidx = -1;
                for (lp = 0; lp < charrect.Length; lp++)
                {
-                  if (dephasis[lp] == false)
+                  if (placed[lp] == false)
                      if (charrect_excl[lp] == CREXCL_HYPHEN || charrect_excl[lp] == CREXCL_PERIOD)
                      {
                         int symy = charrect[lp].Y + charrect[lp].Height / 2;
@@ -831,24 +831,24 @@ using System.Windows.Forms;
                               symy - SharedState.OcrSettings.linezone < charrect[minidx].Bottom &&
                               charrect[lp].X < charrect[minidx].X)
                         {
-                           if (nearest_zongidx < 0 || charrect[lp].X < charrect[nearest_zongidx].X)
+                           if (nearestidx < 0 || charrect[lp].X < charrect[nearestidx].X)
                            {
-                              nearest_zongidx = lp;
+                              nearestidx = lp;
                            }
                         }
 
                      }
                }
 
-               if (nearest_zongidx < 0) break;
+               if (nearestidx < 0) break;
 
-               SortedCharRectIndex[sortidx++] = nearest_zongidx;
-               dephasis[nearest_zongidx] = true;
+               SortedCharRectIndex[sortidx++] = nearestidx;
+               placed[nearestidx] = true;
             }
 
 
             SortedCharRectIndex[sortidx++] = minidx;
-            dephasis[minidx] = true;
+            placed[minidx] = true;
 
             //--- 認識文字が中⋆前提の位置をとる初期設定
             int topb;
@@ -870,7 +870,7 @@ using System.Windows.Forms;
                int toppest = MAX_IMGSZ;
                for (lp = 0; lp < charrect.Length; lp++)
                {
-                  if (dephasis[lp] == false &&
+                  if (placed[lp] == false &&
                       toppest > charrect[lp].Y) toppest = charrect[lp].Y;
                }
 
@@ -881,11 +881,11 @@ using System.Windows.Forms;
 
             while (true)
             {
-               int nearest_zongidx = -1;
+               int nearestidx = -1;
                int mindistx = MAX_IMGSZ;
                for (lp = 0; lp < charrect.Length; lp++)
                {
-                  if (dephasis[lp] == false && charrect[lp].X >= leftb)
+                  if (placed[lp] == false && charrect[lp].X >= leftb)
                   {
                      int symy = charrect[lp].Y + charrect[lp].Height / 2;
                      if (topb < symy + SharedState.OcrSettings.linezone &&
@@ -893,24 +893,24 @@ using System.Windows.Forms;
                           mindistx > (charrect[lp].X - leftb))
                      {
                         mindistx = charrect[lp].X - leftb;
-                        nearest_zongidx = lp;
+                        nearestidx = lp;
                      }
                   }
                }
-               if (nearest_zongidx < 0) break;
+               if (nearestidx < 0) break;
 
-               SortedCharRectIndex[sortidx++] = nearest_zongidx;
-               dephasis[nearest_zongidx] = true;
+               SortedCharRectIndex[sortidx++] = nearestidx;
+               placed[nearestidx] = true;
 
                // Only taller boxes move the line band, so periods and hyphens do not drag it up or
                // down.
-               if (charrect[nearest_zongidx].Height > fsp.min_height)
+               if (charrect[nearestidx].Height > fsp.min_height)
                {
                   //--- ハイフンやピリオドではない
-                  topb = charrect[nearest_zongidx].Y;
-                  bottomb = charrect[nearest_zongidx].Bottom;
+                  topb = charrect[nearestidx].Y;
+                  bottomb = charrect[nearestidx].Bottom;
                }
-               leftb = charrect[nearest_zongidx].X;
+               leftb = charrect[nearestidx].X;
             }
             // Records the reading position of the last box on this line for the newline insertion
             // in GetOCRString.
@@ -921,10 +921,10 @@ using System.Windows.Forms;
          //--- 改行認識できなかったものはこの順で結合する
          for (lp = 0; lp < charrect.Length; lp++)
          {
-            if (dephasis[lp] == false)
+            if (placed[lp] == false)
             {
                SortedCharRectIndex[sortidx++] = lp;
-               dephasis[lp] = true;
+               placed[lp] = true;
             }
          }
 
@@ -982,10 +982,10 @@ using System.Windows.Forms;
       {
          int firsti = i;
          int firstj = j;
-         int iv = 0;
-         int ic = i;
-         int jv = j;
-         int fj = 0;
+         int nexti = 0;
+         int curi = i;
+         int curj = j;
+         int nextj = 0;
          int n = 0;
          int ini_code = code;
 
@@ -993,66 +993,66 @@ using System.Windows.Forms;
          tgtbound.yCoords[tgtbound.numbounds, n] = firstj;
          n++;
 
-         int second_try = 0;
+         int miss_cnt = 0;
 
-         while ((iv != firsti) || (fj != firstj))
+         while ((nexti != firsti) || (nextj != firstj))
          {
             switch (code)
             {
                case 0:
-                  iv = ic;
-                  fj = jv + 1;
+                  nexti = curi;
+                  nextj = curj + 1;
                   //--- 右上が領域内か
-                  if (arr_charrect[iv, fj] == 1)
+                  if (arr_charrect[nexti, nextj] == 1)
                      code = 6;
                   else
                      code = 2;
                   break;
 
                case 2:
-                  iv = ic + 1;
-                  fj = jv;
+                  nexti = curi + 1;
+                  nextj = curj;
                   //--- 右が領域内か
-                  if (arr_charrect[iv, fj] == 1)
+                  if (arr_charrect[nexti, nextj] == 1)
                      code = 0;
                   else
                      code = 4;
                   break;
 
                case 4:
-                  iv = ic;
-                  fj = jv - 1;
+                  nexti = curi;
+                  nextj = curj - 1;
                   //--- 右下が領域内か
-                  if (arr_charrect[iv, fj] == 1)
+                  if (arr_charrect[nexti, nextj] == 1)
                      code = 2;
                   else
                      code = 6;
                   break;
 
                case 6:
-                  iv = ic - 1;
-                  fj = jv;
+                  nexti = curi - 1;
+                  nextj = curj;
                   //--- 左下が領域内か
-                  if (arr_charrect[iv, fj] == 1)
+                  if (arr_charrect[nexti, nextj] == 1)
                      code = 4;
                   else
                      code = 0;
                   break;
             }
 
-            second_try++;
+            miss_cnt++;
 
-            if (arr_charrect[iv, fj] == 1)
+            if (arr_charrect[nexti, nextj] == 1)
             {
-               border[iv, fj] = 1;
-               tgtbound.xCoords[tgtbound.numbounds, n] = iv;
-               tgtbound.yCoords[tgtbound.numbounds, n] = fj;
+               border[nexti, nextj] = 1;
+               tgtbound.xCoords[tgtbound.numbounds, n] = nexti;
+               tgtbound.yCoords[tgtbound.numbounds, n] = nextj;
                n++;
-               ic = iv;
-               jv = fj;
-               second_try = 0;
+               curi = nexti;
+               curj = nextj;
+               miss_cnt = 0;
             }
-            else if (second_try >= 4 || n >= MAX_POINT - 1)
+            else if (miss_cnt >= 4 || n >= MAX_POINT - 1)
             {
                return;
             }
