@@ -114,11 +114,11 @@ using System.Windows.Forms;
 
       private int numInput = 31;
 
-      private double[,] xx = new double[256, 500];
+      private double[,] xx = new double[256, MAX_ENTRY];
       private double[,] u = new double[256, 101];
-      private double[,] v = new double[101, 256];
+      private double[,] v = new double[101, numOutput];
 
-      private int[] modelID = new int[500];
+      private int[] modelID = new int[MAX_ENTRY];
 
       //登録件数プロパティ
       public int num_entry
@@ -156,7 +156,7 @@ using System.Windows.Forms;
       {
          get
          {
-            return 9;
+            return OcrPub.NUM_DILERO;
          }
       }
 
@@ -1209,7 +1209,7 @@ using System.Windows.Forms;
 
          // The output index is the character code itself; LearningStart trains with modelID = char
          // code. Only characters with codes below numOutput (256) can ever be returned.
-         neural.ExecRecognition(x, u, v, numInput, MAX_COEF, numOutput, modelrlt, xrlt);
+         neural.ExecRecognition(x, u, v, numInput, numHidden, numOutput, modelrlt, xrlt);
 
          top3_str[0] = ((char)modelrlt[0]).ToString();
          top3_str[1] = ((char)modelrlt[1]).ToString();
@@ -1453,7 +1453,7 @@ using System.Windows.Forms;
 
          System.Drawing.PointF[] eps_arr = new PointF[] { };
          neural.BackPropagation(ref eps_arr, learnconst, xx, u, v, modelID, numEntry, numInput,
-                                 MAX_COEF, numOutput, numRepeat, randomize);
+                                 numHidden, numOutput, numRepeat, randomize);
       }
 
       public bool LearningBusy()
@@ -1769,10 +1769,10 @@ using System.Windows.Forms;
             fs.Write(reserved_i1);
 
             int i, j;
-            // u is written for indices 0..numInput and 0..MAX_COEF, and v for 0..MAX_COEF by
+            // u is written for indices 0..numInput and 0..numHidden, and v for 0..numHidden by
             // numOutput. Changing any of these constants changes the file size and breaks existing
             // files.
-            for (j = 0; j <= MAX_COEF; j++)
+            for (j = 0; j <= numHidden; j++)
             {
                for (i = 0; i <= numInput; i++)
                {
@@ -1781,7 +1781,7 @@ using System.Windows.Forms;
             }
             for (int k = 0; k < numOutput; k++)
             {
-               for (j = 0; j <= MAX_COEF; j++)
+               for (j = 0; j <= numHidden; j++)
                {
                   fs.Write(v[j, k]);
                }
@@ -1819,7 +1819,7 @@ using System.Windows.Forms;
                reserved_i0 = fs.ReadInt32();
                reserved_i1 = fs.ReadInt32();
 
-               for (j = 0; j <= MAX_COEF; j++)
+               for (j = 0; j <= numHidden; j++)
                {
                   for (i = 0; i <= numInput; i++)
                   {
@@ -1828,7 +1828,7 @@ using System.Windows.Forms;
                }
                for (k = 0; k < numOutput; k++)
                {
-                  for (j = 0; j <= MAX_COEF; j++)
+                  for (j = 0; j <= numHidden; j++)
                   {
                      v[j, k] = fs.ReadDouble();
                   }
