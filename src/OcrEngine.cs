@@ -620,8 +620,7 @@ using System.Windows.Forms;
             else
             {
                //上記以外
-               char tmp = fileName[j].Name.ToCharArray()[0];
-               fontbnd[j].name = tmp;
+               fontbnd[j].name = fileName[j].Name[0];
             }
 
          }
@@ -1480,23 +1479,22 @@ using System.Windows.Forms;
       /// </summary>
       public void BackPropCompleted(PointF[] eps)
       {
-         string tmpstr = "Frame " + (waku + 1) + " completed.\r\nConversion: " +
-                          eps[eps.Length - 1].Y;
-         lblInfo.Text = tmpstr;
+         lblInfo.Text = "Frame " + (waku + 1) + " completed.\r\nConversion: " +
+                        eps[eps.Length - 1].Y;
 
          PointF[] eps_log = new PointF[eps.Length];
          int i;
          for (i = 0; i < eps.Length; i++)
          {
             eps_log[i].X = eps[i].X;
-            eps_log[i].Y = (float)((double)Math.Log10(eps[i].Y));
+            eps_log[i].Y = (float)Math.Log10(eps[i].Y);
          }
 
          //--- 学習エラー推移表示
          Graphics errg = Graphics.FromImage(pctErr.Image);
          Pen p = new Pen(Color.Blue, 1.0f);
-         float xrate = (float)pctErr.Width / eps_log[eps_log.Length - 1].X;
-         float yrate = (float)pctErr.Height / (eps_log[0].Y - eps_log[eps.Length - 1].Y);
+         float xrate = pctErr.Width / eps_log[eps_log.Length - 1].X;
+         float yrate = pctErr.Height / (eps_log[0].Y - eps_log[eps.Length - 1].Y);
          for (i = 0; i < eps_log.Length; i++)
          {
             eps_log[i].X = eps_log[i].X * xrate;
@@ -1554,7 +1552,7 @@ using System.Windows.Forms;
             }
 
             // The hole centre uses integer division, so it is rounded down to a whole pixel.
-            double kk = (double)((miny + maxy) / 2 - top) / (double)(bottom - top); //--- 縦に対する％をとる
+            double kk = (double)((miny + maxy) / 2 - top) / (bottom - top); //--- 縦に対する％をとる
             additionalInfo_Internal[0] = kk; //102
          }
          else if (boundary_info.numbounds == 1)
@@ -1582,8 +1580,8 @@ using System.Windows.Forms;
          double kkx = 1d;
          double kky = 1d;
 
-         additionalInfo_Internal[1] = (double)(xsum) / (double)boundary_info.numpts[0] / (right - left) * kkx; //105
-         additionalInfo_Internal[2] = (double)(ysum) / (double)boundary_info.numpts[0] / (bottom - top) * kky; //106
+         additionalInfo_Internal[1] = (double)xsum / boundary_info.numpts[0] / (right - left) * kkx; //105
+         additionalInfo_Internal[2] = (double)ysum / boundary_info.numpts[0] / (bottom - top) * kky; //106
 
 
          //--- 認識エリアの四隅から，近傍図形までの距離を得る
@@ -1648,7 +1646,7 @@ using System.Windows.Forms;
                nn++;
             }
          }
-         weight[0] = (double)(sumy / (double)nn - top) / (bottom - top);
+         weight[0] = (sumy / (double)nn - top) / (bottom - top);
 
          //--- 左から横１／４*３の線
          nn = 0;
@@ -1662,7 +1660,7 @@ using System.Windows.Forms;
                nn++;
             }
          }
-         weight[1] = (double)(sumy / (double)nn - top) / (bottom - top);
+         weight[1] = (sumy / (double)nn - top) / (bottom - top);
 
          //--- 上から横１／４の線
          nn = 0;
@@ -1676,7 +1674,7 @@ using System.Windows.Forms;
                nn++;
             }
          }
-         weight[2] = (double)(sumx / (double)nn - left) / (right - left);
+         weight[2] = (sumx / (double)nn - left) / (right - left);
 
 
          //--- 上から横１／４＊３の線
@@ -1691,7 +1689,7 @@ using System.Windows.Forms;
                nn++;
             }
          }
-         weight[3] = (double)(sumx / (double)nn - left) / (right - left);
+         weight[3] = (sumx / (double)nn - left) / (right - left);
 
          double ka1 = 1, ka2 = 1, ka3 = 1, ka4 = 1;
          additionalInfo_Internal[7] = weight[0] * ka1; //111

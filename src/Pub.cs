@@ -51,14 +51,14 @@ public class ImageProcessor
                     // falls through to the plain threshold.
                     if (masks[i] == 1)
                     {
-                        arrgray8[i] = (byte)(255);                        
+                        arrgray8[i] = 255;                        
                     }
                     else
                     {
                         if (arrgray8[i] < thresh)
-                            arrgray8[i] = (byte)(0);
+                            arrgray8[i] = 0;
                         else
-                            arrgray8[i] = (byte)(255);
+                            arrgray8[i] = 255;
                     }
                 }
             }
@@ -71,8 +71,8 @@ public class ImageProcessor
                 {
                     i = y * sz.Width + x;
 
-                    if (arrgray8[i] < thresh) arrgray8[i] = (byte)(0);
-                    else arrgray8[i] = (byte)(255);
+                    if (arrgray8[i] < thresh) arrgray8[i] = 0;
+                    else arrgray8[i] = 255;
                 }
             }
         }
@@ -140,9 +140,9 @@ public class ImageProcessor
                         || ARR[i + L1] - ARR[i] > sens && ARR[i + L4] - ARR[i] > sens
                         || ARR[i + L2] - ARR[i] > sens && ARR[i + L3] - ARR[i] > sens
                         )
-                            arrgray8[i] = (byte)(0);
+                            arrgray8[i] = 0;
                         else
-                            arrgray8[i] = (byte)(255);
+                            arrgray8[i] = 255;
                     }
                 }
             }
@@ -259,8 +259,8 @@ public class ImageProcessor
 
                     // A pixel stays black only if some axis had a brighter sample on both sides.
                     // Otherwise it becomes white.
-                    if (n == compdist) arrgray8[i] = (byte)(255);
-                    else arrgray8[i] = (byte)(0);
+                    if (n == compdist) arrgray8[i] = 255;
+                    else arrgray8[i] = 0;
 
                     //20251225
                     //masksに強制マスクがあったら白する
@@ -270,7 +270,7 @@ public class ImageProcessor
                         // always overrides to white.
                         if (masks[i] == 1)
                         {
-                            arrgray8[i] = (byte)(255);
+                            arrgray8[i] = 255;
                         }
                     }
                 }
@@ -302,19 +302,19 @@ public class ImageProcessor
                 {
                     if (ARR[i - 1] == 255)
                     {
-                        arrbin[i + 1] = (byte)(0); closingresult++;
+                        arrbin[i + 1] = 0; closingresult++;
                     }
                     if (ARR[i - sz.Width] == 255 && ARR[i - sz.Width + 1] == 0)
                     {
-                        arrbin[i - sz.Width] = (byte)(0); closingresult++;
+                        arrbin[i - sz.Width] = 0; closingresult++;
                     }
                     if (ARR[i - sz.Width - 1] == 255 && ARR[i - sz.Width] == 0 && ARR[i - 1] == 0)
                     {
-                        arrbin[i - sz.Width - 1] = (byte)(0); closingresult++;
+                        arrbin[i - sz.Width - 1] = 0; closingresult++;
                     }
                     if (ARR[i + sz.Width - 1] == 255 && ARR[i + sz.Width] == 0 && ARR[i - 1] == 0)
                     {
-                        arrbin[i + sz.Width - 1] = (byte)(0); closingresult++;
+                        arrbin[i + sz.Width - 1] = 0; closingresult++;
                     }
                 }
             }
@@ -536,8 +536,7 @@ public class ImageProcessor
     {
         if (liclevel != LL_FORMAL) return null;
         
-        BitmapData hbmpdat = null;
-        hbmpdat = bmp8.LockBits(new Rectangle(0, 0, bmp8.Width, bmp8.Height), ImageLockMode.ReadOnly, bmp8.PixelFormat);
+        BitmapData hbmpdat = bmp8.LockBits(new Rectangle(0, 0, bmp8.Width, bmp8.Height), ImageLockMode.ReadOnly, bmp8.PixelFormat);
 
         byte[] bytearr8 = new byte[bmp8.Width * bmp8.Height];
         for (int y = 0; y < bmp8.Height; y++)
@@ -551,8 +550,7 @@ public class ImageProcessor
     {
         if (liclevel != LL_FORMAL) return null;
 
-        BitmapData hbmpdat = null;
-        hbmpdat = bmp24.LockBits(new Rectangle(0, 0, bmp24.Width, bmp24.Height), ImageLockMode.ReadOnly, bmp24.PixelFormat);
+        BitmapData hbmpdat = bmp24.LockBits(new Rectangle(0, 0, bmp24.Width, bmp24.Height), ImageLockMode.ReadOnly, bmp24.PixelFormat);
 
         byte[] bytearr24 = new byte[hbmpdat.Stride * bmp24.Height];
         Marshal.Copy(hbmpdat.Scan0, bytearr24, 0, bytearr24.Length);
@@ -574,8 +572,7 @@ public class ImageProcessor
     {
         if (liclevel != LL_FORMAL) return null;
 
-        BitmapData hbmpdat = null;
-        hbmpdat = bmp32.LockBits(new Rectangle(0, 0, bmp32.Width, bmp32.Height), ImageLockMode.ReadOnly, bmp32.PixelFormat);
+        BitmapData hbmpdat = bmp32.LockBits(new Rectangle(0, 0, bmp32.Width, bmp32.Height), ImageLockMode.ReadOnly, bmp32.PixelFormat);
 
         byte[] bytearr32 = new byte[bmp32.Width * bmp32.Height * 4];
         Marshal.Copy(hbmpdat.Scan0, bytearr32, 0, bytearr32.Length);
@@ -596,8 +593,7 @@ public class ImageProcessor
     {
         if (liclevel != LL_FORMAL) return null;
 
-        BitmapData hbmpdat = null;
-        hbmpdat = bmp24.LockBits(new Rectangle(0, 0, bmp24.Width, bmp24.Height), ImageLockMode.ReadOnly, bmp24.PixelFormat);
+        BitmapData hbmpdat = bmp24.LockBits(new Rectangle(0, 0, bmp24.Width, bmp24.Height), ImageLockMode.ReadOnly, bmp24.PixelFormat);
 
         byte[] bytearr24 = new byte[bmp24.Width * bmp24.Height * 3];
         Marshal.Copy(hbmpdat.Scan0, bytearr24, 0, bytearr24.Length);
@@ -621,8 +617,7 @@ public class ImageProcessor
 
         Bitmap bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb);
 
-        BitmapData bmpd = null;
-        bmpd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, bmp.PixelFormat);
+        BitmapData bmpd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, bmp.PixelFormat);
         IntPtr intptrd = bmpd.Scan0;
         for (int y = 0; y < h; y++)
             Marshal.Copy(bits, y * w * 3, intptrd + y * bmpd.Stride, w * 3);
@@ -637,8 +632,7 @@ public class ImageProcessor
 
         Bitmap bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb);
 
-        BitmapData bmpd = null;
-        bmpd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, bmp.PixelFormat);
+        BitmapData bmpd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, bmp.PixelFormat);
         IntPtr intptrd = bmpd.Scan0;
         Marshal.Copy(bytearr24, 0, intptrd, bytearr24.Length);
         bmp.UnlockBits(bmpd);
@@ -660,8 +654,7 @@ public class ImageProcessor
         }
         bmp.Palette = cp;
 
-        BitmapData bmpd = null;
-        bmpd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, bmp.PixelFormat);
+        BitmapData bmpd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, bmp.PixelFormat);
         IntPtr intptrd = bmpd.Scan0;
         for (int y = 0; y < h; y++)
             Marshal.Copy(bytearr8, y * w, intptrd + y * bmpd.Stride, w);
@@ -765,7 +758,7 @@ public class ImageProcessor
                         }
                         else if (masks[i] == 1)
                         {
-                            arrbinrect[i] = (byte)(255);
+                            arrbinrect[i] = 255;
                         }
                     }
                 }
@@ -815,7 +808,7 @@ public class ImageProcessor
                         }
                         else if (masks[i] == 1)
                         {
-                            arrbinrect[i] = (byte)(255);
+                            arrbinrect[i] = 255;
                         }
                     }
                 }
@@ -930,8 +923,8 @@ public class ImageProcessor
         SolidBrush br = new SolidBrush(drawcolor);
         gps.DrawString(dispstr, fnt, br, rect.X, rect.Y - fnt.Height);
         // The centre label starts 5 pixels left of the horizontal midpoint and is vertically
-        // centred by font height. Integer division truncates before Convert.
-        gps.DrawString(dispstr_center, fnt, br, (rect.X) + Convert.ToInt32(rect.Width / 2 - 5), (rect.Y) + Convert.ToInt32((rect.Height - fnt.Height) / 2));
+        // centred by font height. Integer division truncates.
+        gps.DrawString(dispstr_center, fnt, br, rect.X + rect.Width / 2 - 5, rect.Y + (rect.Height - fnt.Height) / 2);
         br.Dispose(); fnt.Dispose(); pn.Dispose();
         gps.Dispose();
         return bmp;
