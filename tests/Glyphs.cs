@@ -157,7 +157,7 @@ static class Glyphs
 }
 
 /// <summary>
-/// The main job, done once and shared by the tests that read: a line of digits rendered and saved,
+/// Teaching, done once and shared by the tests that read: a line of digits rendered and saved,
 /// loaded as the caller loads it, its boxes saved as glyphs, learned, and the weights saved.
 /// </summary>
 static class Taught

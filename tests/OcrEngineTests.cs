@@ -4,7 +4,7 @@ using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
-public class JobTests
+public class OcrEngineTests
 {
     [Fact]
     public void TeachesDigitsAndReadsThemBack()
