@@ -581,12 +581,12 @@ using System.Windows.Forms;
       /// <returns>読込んだ件数</returns>
       public int OpenFonts(string foldername)
       {
-         System.IO.FileSystemInfo[] fileName;
+         System.IO.FileSystemInfo[] files;
          System.IO.DirectoryInfo dInfo = new System.IO.DirectoryInfo(foldername);
          if (System.IO.Directory.Exists(foldername)) //指定したフォルダの存在チェック。
          {
-            fileName = dInfo.GetFileSystemInfos("*.bmp");
-            numEntry = fileName.GetLength(0);
+            files = dInfo.GetFileSystemInfos("*.bmp");
+            numEntry = files.GetLength(0);
          }
          else
          {
@@ -606,21 +606,21 @@ using System.Windows.Forms;
          {
             if (binBmp_tmp != null)
                binBmp_tmp.Dispose();
-            binBmp_tmp = SharedState.ImageProcessing.OpenImageFile(foldername + "\\" + fileName[j].Name, false);
+            binBmp_tmp = SharedState.ImageProcessing.OpenImageFile(foldername + "\\" + files[j].Name, false);
             arrinsparea = SharedState.ImageProcessing.Bmp24ToByteArray8(binBmp_tmp);
             MakeBoundaryData(ref fontbnd[j], new Rectangle(0, 0, binBmp_tmp.Width, binBmp_tmp.Height), new Size(binBmp_tmp.Width, binBmp_tmp.Height), true);
 
             //半角文字格納
-            if (fileName[j].Name.Substring(0, 4) == "_ASC")
+            if (files[j].Name.Substring(0, 4) == "_ASC")
             {
                //"_ASC20.bmp"パターンの場合
-               int intString = System.Convert.ToInt32(fileName[j].Name.Substring(4, 2), 16);
-               fontbnd[j].name = System.Convert.ToChar(intString);
+               int charcode = System.Convert.ToInt32(files[j].Name.Substring(4, 2), 16);
+               fontbnd[j].name = System.Convert.ToChar(charcode);
             }
             else
             {
                //上記以外
-               fontbnd[j].name = fileName[j].Name[0];
+               fontbnd[j].name = files[j].Name[0];
             }
 
          }

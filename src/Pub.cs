@@ -435,11 +435,10 @@ public class ImageProcessor
         // in bounds.
         int W = 2;//外周は除く
 
-        // xsiz and ysiz start at the image size and act as the running minimum. xmin and ymin stay
-        // unused. Each bound is padded by 1 pixel, so a region covering x 10..20 gives X 9 and
-        // Width 12.
-        int xmax = 0, xmin = 0, ymax = 0, ymin = 0;
-        int xsiz = sz.Width, ysiz = sz.Height;
+        // xmin and ymin start at the image size. Each bound is padded by 1 pixel, so a region
+        // covering x 10..20 gives X 9 and Width 12.
+        int xmax = 0, ymax = 0;
+        int xmin = sz.Width, ymin = sz.Height;
 
         x = i; y = j;
         x0 = i; y0 = j;
@@ -501,9 +500,9 @@ public class ImageProcessor
             {
                 arrlblplane[y1 * sz.Width + x1] = 1;
 
-                if (x1 < xsiz + 1) xsiz = x1 - 1;
+                if (x1 < xmin + 1) xmin = x1 - 1;
                 if (x1 > xmax - 1) xmax = x1 + 1;
-                if (y1 < ysiz + 1) ysiz = y1 - 1;
+                if (y1 < ymin + 1) ymin = y1 - 1;
                 if (y1 > ymax - 1) ymax = y1 + 1;
 
                 x0 = x1;
@@ -520,10 +519,10 @@ public class ImageProcessor
             }
         }
 
-        tgtrect.X = xsiz;
-        tgtrect.Y = ysiz;
-        tgtrect.Width = xmax - xsiz;
-        tgtrect.Height = ymax - ysiz;
+        tgtrect.X = xmin;
+        tgtrect.Y = ymin;
+        tgtrect.Width = xmax - xmin;
+        tgtrect.Height = ymax - ymin;
 
         return true;
 	}
@@ -974,7 +973,7 @@ public class ImageProcessor
 
         int i = 0;
 
-        int dx, dy, q, s1, s2, sw;
+        int dx, dy, q, s1, s2;
         dx = Math.Abs(x1 - x0);
         s1 = x0 < x1 ? 1 : -1;
         dy = Math.Abs(y1 - y0);
