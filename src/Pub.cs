@@ -879,19 +879,14 @@ public class ImageProcessor
 
     public Bitmap DrawRectangle(Bitmap tgtbmp, int left, int top, int width, int height, Color pencolor, int penwidth, int padding)
     {
-        Pen ps = new Pen(pencolor, penwidth);
-        Graphics gps = Graphics.FromImage(tgtbmp);
-        // padding grows the box on every side.
-        gps.DrawRectangle(ps, left - padding, top - padding, width + padding * 2, height + padding * 2);
-        gps.Dispose();
-        ps.Dispose();
-        return tgtbmp;
+        return DrawRectangle(tgtbmp, new Rectangle(left, top, width, height), pencolor, penwidth, padding);
     }
 
     public Bitmap DrawRectangle(Bitmap tgtbmp, Rectangle rect, Color pencolor, int penwidth, int padding)
     {
         Pen ps = new Pen(pencolor, penwidth);
         Graphics gps = Graphics.FromImage(tgtbmp);
+        // padding grows the box on every side.
         gps.DrawRectangle(ps, rect.Left - padding, rect.Top - padding, rect.Width + padding * 2, rect.Height + padding * 2);
         gps.Dispose();
         ps.Dispose();
